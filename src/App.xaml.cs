@@ -9,7 +9,7 @@ namespace NortaTo
     /// </summary>
     public partial class App : Application
     {
-        public const string appVersion = "1.0.0.22";
+        public const string version = "1.0.0.22";
         public const int version_code = 5;
 
         public static string clientId;

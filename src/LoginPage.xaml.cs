@@ -8,7 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using NortaToShared;
+using SaferNetShared;
 using WpfPageTransitions;
 
 namespace NortaTo

@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace NortaTo
+{
+    public class CheckControl : CheckBox
+    {
+    }
+}

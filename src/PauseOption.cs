@@ -1,0 +1,8 @@
+namespace NortaTo
+{
+    public class PauseOption
+    {
+        public int minutes;
+        public string title;
+    }
+}
