@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Specialized;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -16,9 +17,9 @@ namespace NortaTo
     class RemoteEndpointFactory
     {
 
-        private static string url = "https://portal.example/network-manager/dns/device";
-        private static string api_url = "https://portal.example/api/";
-        public static string update_url = "https://portal.example";
+        private static string url = ConfigurationManager.AppSettings["portal"] + "/network-manager/dns/device";
+        private static string api_url = ConfigurationManager.AppSettings["portal"] + "/api/";
+        public static string update_url = ConfigurationManager.AppSettings["portal"];
 
         /// <summary>
         /// No X-TOKEN or X-USER-ID headers are sent here; the credentials travel only as form
