@@ -585,11 +585,7 @@ namespace NortaTo
                 }
                 else if ("Exit".Equals(result.data))
                 {
-                    SaferNetShared.MySettings.Default.profile_id = "";
-                    SaferNetShared.MySettings.Default.token = "";
-                    SaferNetShared.MySettings.Default.user_id = "";
-                    SaferNetShared.MySettings.Default.Save();
-                    DisconnectVPNService(true);
+                    SignOut();
                     ShowMessage(result.message);
                     pageTransitionControl.TransitionType = PageTransitionType.Fade;
                     pageTransitionControl.ShowPage(new LoginPage(pageTransitionControl));
@@ -602,6 +598,17 @@ namespace NortaTo
                     }
                 }
             }
+        }
+        /// <summary>
+        /// Forgets the signed-in profile and its session, and disconnects the VPN.
+        /// </summary>
+        public static void SignOut()
+        {
+            SaferNetShared.MySettings.Default.profile_id = "";
+            SaferNetShared.MySettings.Default.token = "";
+            SaferNetShared.MySettings.Default.user_id = "";
+            SaferNetShared.MySettings.Default.Save();
+            DisconnectVPNService(true);
         }
         #endregion
         #region TitleBar EventHandlers

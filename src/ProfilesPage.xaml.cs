@@ -95,6 +95,8 @@ namespace NortaTo
                             }
                             else
                             {
+                                response = await Task.Run(() => { return RemoteEndpointFactory.doInform(MySettings.Default.token, MySettings.Default.user_id, App.clientId, IP[0], profile.profile_id, IP[1]); });
+                                result = new JavaScriptSerializer().Deserialize<Result>(response);
                                 if (result != null)
                                 {
                                     if (result.code == 200)
