@@ -37,7 +37,7 @@ namespace NortaTo
                 {
                     Application.Current.Shutdown();
                 }
-                
+                return;
             }
 
             if (!SingleInstance.Start())

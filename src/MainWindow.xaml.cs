@@ -141,7 +141,7 @@ namespace NortaTo
                 double endTime = DateTime.Parse("12:00:00").TimeOfDay.TotalSeconds;
                 if ((time + timer.Interval.TotalSeconds) > endTime)
                 {
-                    if ((time - timer.Interval.TotalSeconds) < endTime)
+                    if (time <= endTime)
                     {
                         await CheckUpdate();
                     }
@@ -352,7 +352,15 @@ namespace NortaTo
             string tempPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(),  System.IO.Path.ChangeExtension(System.IO.Path.GetRandomFileName(), "ovpn"));
             File.WriteAllText(tempPath, data);
             string[] IP = new string[2] { "", "" };
-            string response = await Task.Run(() => { return SendPipeRequest("ConnectVPN " + tempPath); });
+            string response;
+            try
+            {
+                response = await Task.Run(() => { return SendPipeRequest("ConnectVPN " + tempPath); });
+            }
+            finally
+            {
+                File.Delete(tempPath);
+            }
             IP[0] = response;
             IP[1] = GetServerIp();
             if (IP[0] != "" || IP[1] != "")
@@ -423,14 +431,16 @@ namespace NortaTo
             NamedPipeClientStream pipeClient = null;
             string response = "";
             StartService();
-            pipeClient = new NamedPipeClientStream(".", "S@ferNetP1pe", PipeDirection.InOut, PipeOptions.None, TokenImpersonationLevel.Impersonation);
-            pipeClient.Connect(10000);
-            StreamString ss = new StreamString(pipeClient);
-            if (ss.ReadString() == "S@ferNet5erv1ce")
+            using (pipeClient = new NamedPipeClientStream(".", "S@ferNetP1pe", PipeDirection.InOut, PipeOptions.None, TokenImpersonationLevel.Impersonation))
             {
-                ss.WriteString(request);
-                pipeClient.WaitForPipeDrain();
-                response = ss.ReadString();
+                pipeClient.Connect(10000);
+                StreamString ss = new StreamString(pipeClient);
+                if (ss.ReadString() == "S@ferNet5erv1ce")
+                {
+                    ss.WriteString(request);
+                    pipeClient.WaitForPipeDrain();
+                    response = ss.ReadString();
+                }
             }
             return response;
         }
@@ -547,10 +557,9 @@ namespace NortaTo
                             }
                         }
                     }
-
-                    Thread.Sleep(5000);
                 }
                 catch { }
+                Thread.Sleep(5000);
             }
         }
         private void bwNetworkEnabler_ProgressChanged(object sender, ProgressChangedEventArgs e)
@@ -562,6 +571,8 @@ namespace NortaTo
                 if (result.success == 1)
                 {
                     Profile profile = new Profile();
+                    profile.title = result.profile.title;
+                    profile.admin = MySettings.Default.admin;
                     try
                     {
                         using (Stream stream = new MemoryStream(result.profile.bitmapBytes))
@@ -572,8 +583,6 @@ namespace NortaTo
                             bitmap.StreamSource = stream;
                             bitmap.EndInit();
                             profile.bitmap = bitmap;
-                            profile.title = result.profile.title;
-                            profile.admin = MySettings.Default.admin;
                         }
                     }
                     catch { }

@@ -509,9 +509,8 @@ namespace NortaTo
                 }
             }
 
-            // ASCII encoding turns every character above 127 into '?'. Form values are already
-            // ASCII after UrlEncode; JSON strings are not escaped that way.
-            byte[] byteData = Encoding.ASCII.GetBytes(rawData);
+            // UTF-8 keeps JSON strings whole; form values are already ASCII after UrlEncode.
+            byte[] byteData = Encoding.UTF8.GetBytes(rawData);
 
             // This setting is process-wide and replaces the enabled protocol set, so every later
             // request in the process uses TLS 1.2 only.

@@ -208,7 +208,7 @@ namespace Portal
                         return new { code = 404, message = "Profile not found." };
                     }
                     signedInProfiles[device] = (string)json["profileId"];
-                    return new { code = 200, message = "The device is bound." };
+                    return new { code = 200, message = "The device " + json["name"] + " of " + json["vendor"] + " is bound." };
                 case "do-inform":
                     if (!signedInProfiles.ContainsKey(device) || !signedInProfiles[device].Equals(json["appProfileId"]))
                     {

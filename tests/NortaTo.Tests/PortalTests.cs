@@ -76,6 +76,10 @@ namespace NortaTo.Tests
             Assert.Equal(200, Read(RemoteEndpointFactory.doInform(token, user_id, clientId, "10.8.0.6", "1", "10.8.0.1"))["code"]);
 
             Assert.NotEqual(200, Read(RemoteEndpointFactory.signInProfile(token, user_id, Device("99")))["code"]);
+
+            DeviceDto device = Device("1");
+            device.vendor = "Müller Computer GmbH";
+            Assert.Equal("The device Win32NT of Müller Computer GmbH is bound.", Read(RemoteEndpointFactory.doBind(token, user_id, device))["message"]);
             Assert.NotEqual(200, Read(RemoteEndpointFactory.doInform(token, user_id, clientId, "10.8.0.6", "2", "10.8.0.1"))["code"]);
         }
 
