@@ -34,7 +34,7 @@ namespace NortaTo
                 postData.Add("username", email);
                 postData.Add("password", password);
 
-                return new StreamReader(post(api_url + "login", postData, "application/x-www-form-urlencoded", null).GetResponseStream(), Encoding.UTF8).ReadToEnd().ToString();
+                return new StreamReader(post(api_url + "login", postData, "application/x-www-form-urlencoded", null).GetResponseStream(), Encoding.UTF8).ReadToEnd();
             }
             catch (Exception e)
             {
@@ -66,7 +66,7 @@ namespace NortaTo
                 postData.Add("token", token);
                 postData.Add("password", password);
 
-                return new StreamReader(post(api_url + "passwordCheck", postData, "application/x-www-form-urlencoded", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd().ToString();
+                return new StreamReader(post(api_url + "passwordCheck", postData, "application/x-www-form-urlencoded", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd();
             }
             catch (Exception e)
             {
@@ -96,7 +96,7 @@ namespace NortaTo
                 postData.Add("token", token);
                 postData.Add("app_type", app_type);
 
-                return new StreamReader(post(api_url + "getAppVersion", postData, "application/x-www-form-urlencoded", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd().ToString();
+                return new StreamReader(post(api_url + "getAppVersion", postData, "application/x-www-form-urlencoded", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd();
             }
             catch (Exception e)
             {
@@ -127,7 +127,7 @@ namespace NortaTo
                 postData.Add("profile_id", profile_id);
                 postData.Add("device_id", device_id);
 
-                return new StreamReader(post(api_url + "uninstallApp", postData, "application/x-www-form-urlencoded", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd().ToString();
+                return new StreamReader(post(api_url + "uninstallApp", postData, "application/x-www-form-urlencoded", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd();
             }
             catch (Exception e)
             {
@@ -165,7 +165,7 @@ namespace NortaTo
                 postData.Add("app_version", dto.appVersion);
                 postData.Add("type", dto.type);
 
-                return new StreamReader(post(api_url + "signinProfile", postData, "application/x-www-form-urlencoded", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd().ToString();
+                return new StreamReader(post(api_url + "signinProfile", postData, "application/x-www-form-urlencoded", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd();
             }
             catch (Exception e)
             {
@@ -204,7 +204,7 @@ namespace NortaTo
                 postData.Add("app_version", dto.appVersion);
                 postData.Add("type", dto.type);
 
-                return new StreamReader(post(api_url + "signinProfileRetry", postData, "application/x-www-form-urlencoded", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd().ToString();
+                return new StreamReader(post(api_url + "signinProfileRetry", postData, "application/x-www-form-urlencoded", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd();
             }
             catch (Exception e)
             {
@@ -235,7 +235,7 @@ namespace NortaTo
                 postData.Add("profile_id", profile_id);
                 postData.Add("device_id", device_id);
 
-                return new StreamReader(post(api_url + "signoutProfile", postData, "application/x-www-form-urlencoded", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd().ToString();
+                return new StreamReader(post(api_url + "signoutProfile", postData, "application/x-www-form-urlencoded", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd();
             }
             catch (Exception e)
             {
@@ -281,7 +281,7 @@ namespace NortaTo
                 postData.Add("profile_id", profile_id);
                 postData.Add("device_id", device_id);
 
-                return new StreamReader(post(api_url + "startPauseProtection", postData, "application/x-www-form-urlencoded", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd().ToString();
+                return new StreamReader(post(api_url + "startPauseProtection", postData, "application/x-www-form-urlencoded", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd();
             }
             catch (Exception e)
             {
@@ -312,7 +312,7 @@ namespace NortaTo
                 postData.Add("token", token);
                 postData.Add("profile_id", profileId);
 
-                return new StreamReader(post(api_url + "getProfile", postData, "application/x-www-form-urlencoded", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd().ToString();
+                return new StreamReader(post(api_url + "getProfile", postData, "application/x-www-form-urlencoded", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd();
             }
             catch (Exception e)
             {
@@ -340,7 +340,7 @@ namespace NortaTo
                 // The DTO is serialized as JSON, so the field names follow DeviceDto's member
                 // names, not the form keys used by signInProfile. Failures here report through
                 // code 101 instead of success 0.
-                return new StreamReader(post(url + "/do-bind", dto, "application/json", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd().ToString();
+                return new StreamReader(post(url + "/do-bind", dto, "application/json", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd();
             }
             catch (Exception e)
             {
@@ -374,7 +374,7 @@ namespace NortaTo
                     profileId = "",
                     appProfileId = profileId,
                     serverIp
-                }, "application/json", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd().ToString();
+                }, "application/json", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd();
             }
             catch (Exception e)
             {
@@ -405,7 +405,7 @@ namespace NortaTo
                 {
                     did = Encryptor.Encrypt(clientId),
                     os = "win"
-                }, "application/json", new NameValueCollection() { { "X-DEVICE-ID", clientId } }).GetResponseStream(), Encoding.UTF8).ReadToEnd().ToString();
+                }, "application/json", new NameValueCollection() { { "X-DEVICE-ID", clientId } }).GetResponseStream(), Encoding.UTF8).ReadToEnd();
             }
             catch (Exception e)
             {
@@ -434,7 +434,7 @@ namespace NortaTo
                 {
                     clientId,
                     duration
-                }, "application/json", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd().ToString();
+                }, "application/json", createHeaders(token, user_id)).GetResponseStream(), Encoding.UTF8).ReadToEnd();
             }
             catch (Exception e)
             {
