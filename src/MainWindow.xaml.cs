@@ -489,7 +489,7 @@ namespace NortaTo
                 if (result.success == 1)
                 {
                     Dictionary<string, object> data = result.data as Dictionary<string, object>;
-                    if (Convert.ToInt32(data["version_code"]) > 5)
+                    if (Convert.ToInt32(data["version_code"]) > App.version_code)
                     {
                         if (Convert.ToInt32(data["force_update"]) == 1)
                         {
