@@ -101,10 +101,9 @@ namespace NortaTo
                 clientId = "";
                 foreach (char c in clientIdInfo)
                 {
-                    string s = c.ToString();
                     if ((c >= '0' && c <= '9') || (c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z'))
                     {
-                        clientId += s;
+                        clientId += c;
                     }
                 }
 

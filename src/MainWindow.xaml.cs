@@ -428,10 +428,9 @@ namespace NortaTo
         }
         private static string SendPipeRequest(string request)
         {
-            NamedPipeClientStream pipeClient = null;
             string response = "";
             StartService();
-            using (pipeClient = new NamedPipeClientStream(".", "S@ferNetP1pe", PipeDirection.InOut, PipeOptions.None, TokenImpersonationLevel.Impersonation))
+            using (NamedPipeClientStream pipeClient = new NamedPipeClientStream(".", "S@ferNetP1pe", PipeDirection.InOut, PipeOptions.None, TokenImpersonationLevel.Impersonation))
             {
                 pipeClient.Connect(10000);
                 StreamString ss = new StreamString(pipeClient);
