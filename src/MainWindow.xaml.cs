@@ -46,7 +46,7 @@ namespace NortaTo
         private NotifyIcon trayIcon = null;
         private IntPtr windowHandle = IntPtr.Zero;
         
-        private static NotifyWindowHelper waitWindow;
+        private static NotifyWindowHelper messageWindow;
 
         private static Stopwatch usageWatch;
         private static DispatcherTimer usageTimer;
@@ -79,7 +79,7 @@ namespace NortaTo
             trayIcon.Icon = Properties.Resources.icon;
             trayIcon.Click += new EventHandler(trayIcon_Click);
 
-            waitWindow = new NotifyWindowHelper();
+            messageWindow = new NotifyWindowHelper();
 
             usageWatch = new Stopwatch();
             usageTimer = new DispatcherTimer();
@@ -198,7 +198,7 @@ namespace NortaTo
         public static bool? ShowMessage(string message, MessageBoxButton button)
         {
             CloseWait();
-            return waitWindow.ShowMessage(message,
+            return messageWindow.ShowMessage(message,
                                               System.Windows.Application.Current.MainWindow,
                                               button,
                                               System.Windows.Application.Current.MainWindow.Left + 1,
@@ -501,8 +501,8 @@ namespace NortaTo
                         }
                         else
                         {
-                            bool? showWindow = ShowMessage(Convert.ToString(data["description"]), MessageBoxButton.OKCancel);
-                            if (showWindow == true)
+                            bool? accepted = ShowMessage(Convert.ToString(data["description"]), MessageBoxButton.OKCancel);
+                            if (accepted == true)
                             {
                                 ShowWait("Please wait a moment while installing new version.");
                                 await Task.Run(() =>
