@@ -43,7 +43,7 @@ namespace NortaTo
             if (!SingleInstance.Start())
             {
                 SingleInstance.ShowFirstInstance();
-                System.Windows.Application.Current.Shutdown();
+                Application.Current.Shutdown();
             }
             SetVariables();
             base.OnStartup(e);

@@ -221,7 +221,7 @@ namespace NortaTo
             #endregion
             
             #region reconnect
-            if (SaferNetShared.MySettings.Default.profile_id != "")
+            if (MySettings.Default.profile_id != "")
             {
                 ShowWait("Reconnecting...");
                 HideWindow();
@@ -612,10 +612,10 @@ namespace NortaTo
         /// </summary>
         public static void SignOut()
         {
-            SaferNetShared.MySettings.Default.profile_id = "";
-            SaferNetShared.MySettings.Default.token = "";
-            SaferNetShared.MySettings.Default.user_id = "";
-            SaferNetShared.MySettings.Default.Save();
+            MySettings.Default.profile_id = "";
+            MySettings.Default.token = "";
+            MySettings.Default.user_id = "";
+            MySettings.Default.Save();
             DisconnectVPNService(true);
         }
         #endregion
