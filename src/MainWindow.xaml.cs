@@ -528,7 +528,7 @@ namespace NortaTo
             main(VPNArgs.Count, VPNArgs.ToArray());
         }
         #endregion
-        #region bwRestoration
+        #region bwNetworkEnabler
         private void bwNetworkEnabler_DoWork(object sender, DoWorkEventArgs e)
         {
             BackgroundWorker worker = sender as BackgroundWorker;
